@@ -138,7 +138,7 @@ namespace ElasticSearch2xUpgrader
             }
             catch (Exception ex)
             {
-                throw new Exception(string.Format("Failed to stop the ZenveRo proxy service. {0}", ex.Message));
+                throw new Exception(string.Format("Failed to stop the ZenveRo web service. {0}", ex.Message));
             }
         }
 
