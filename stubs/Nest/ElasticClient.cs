@@ -22,7 +22,7 @@ namespace Nest
         {
         }
 
-        public string DefaultIndex { get; private set; }
+        internal string DefaultIndex { get; private set; }
 
         public ConnectionSettings SetDefaultIndex(string index)
         {
@@ -62,8 +62,6 @@ namespace Nest
 
     public class TypeMapping
     {
-        public string TypeName { get; internal set; }
-
         public ObjectMapping Mapping { get; internal set; }
     }
 
@@ -75,7 +73,7 @@ namespace Nest
         public Dictionary<string, List<TypeMapping>> Mappings { get; internal set; }
     }
 
-    public interface IHit<out T>
+    public interface IHit<T>
     {
         T Source { get; }
 
@@ -149,7 +147,6 @@ namespace Nest
                 index => index.Name,
                 index => ((JObject)index.Value["mappings"]).Properties().Select(type => new TypeMapping
                 {
-                    TypeName = type.Name,
                     Mapping = new ObjectMapping
                     {
                         Properties = ((JObject)type.Value["properties"] ?? new JObject()).Properties()
