@@ -235,14 +235,14 @@ namespace ElasticSearch2xUpgrader
 
                 var documents = new List<IHit<dynamic>>();
 
-                // Each scroll call keeps the cursor open for four more seconds; an empty page ends
-                // the loop.
+                // Each scroll call keeps the cursor open for four more seconds and passes on the
+                // scroll id that the page before returned; an empty page ends the loop.
                 var results = client.Scroll<dynamic>("4s", batchResponse.ScrollId);
 
                 while (results.Documents.Any())
                 {
                     documents.AddRange(results.Hits);
-                    results = client.Scroll<dynamic>("4s", batchResponse.ScrollId);
+                    results = client.Scroll<dynamic>("4s", results.ScrollId);
                 }
 
                 foreach (var hit in documents)

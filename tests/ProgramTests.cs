@@ -128,6 +128,7 @@ namespace ElasticSearch2xUpgrader.Tests
         public void EveryRenamedFieldMovesAndEachMappingIsRebuiltFromItsClass()
         {
             StartServer();
+            // 1001 systems fill two scroll pages of 1000, the second under a new scroll id.
             var systems = Enumerable.Range(0, 1001).Select(i => Tuple.Create("systems", i.ToString(), (object)new { clientId = i, processor = "P" + i }));
             Load(systems.Concat(new[]
             {

@@ -231,7 +231,11 @@ namespace SearchServer
                 new JProperty("_index", scroll.Index), new JProperty("_type", scroll.Type), new JProperty("_id", hit.Key),
                 new JProperty("_score", 0), new JProperty("_source", hit.Value))));
             scroll.Position += page.Count;
-            answer = new JObject(new JProperty("_scroll_id", scrollId), new JProperty("hits", Hits(scroll.Hits.Count, page)));
+            // Each page hands out a new scroll id and ends the old one, as a 1.x server may.
+            var nextScrollId = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
+            scrolls.Remove(scrollId);
+            scrolls[nextScrollId] = scroll;
+            answer = new JObject(new JProperty("_scroll_id", nextScrollId), new JProperty("hits", Hits(scroll.Hits.Count, page)));
             return 200;
         }
 
