@@ -105,7 +105,7 @@ namespace ElasticSearch2xUpgrader
 
         /// <summary>
         /// A service is stopped only if it is installed under that exact name and reports that it
-        /// can stop. Stop sends the request without waiting here for the stopped state. A failure
+        /// can stop, and the tool waits until it reports the stopped state. A failure
         /// is rethrown as a plain Exception that carries only the inner message, which Main then
         /// logs.
         /// </summary>
@@ -121,6 +121,7 @@ namespace ElasticSearch2xUpgrader
                 if (serviceProxy != null && serviceProxy.CanStop)
                 {
                     serviceProxy.Stop();
+                    serviceProxy.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
             }
             catch (Exception ex)
@@ -134,6 +135,7 @@ namespace ElasticSearch2xUpgrader
                 if (serviceWebServices != null && serviceWebServices.CanStop)
                 {
                     serviceWebServices.Stop();
+                    serviceWebServices.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
             }
             catch (Exception ex)

@@ -3,11 +3,13 @@
  * Mono does not implement. The installed services are read from the text file that the
  * environment variable SERVICES_FILE names, one service a line as "Name Status" (Running or
  * Stopped); with the variable unset or the file missing, no service is installed. Stop() writes
- * the service's line back as Stopped.
+ * the service's line back as Stopped, and WaitForStatus() reads the file until the line shows the
+ * status.
  */
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace System.ServiceProcess
 {
@@ -43,6 +45,14 @@ namespace System.ServiceProcess
             File.WriteAllLines(Environment.GetEnvironmentVariable("SERVICES_FILE"), lines.ToArray());
         }
 
+        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        {
+            while (!GetServices().Any(s => s.ServiceName == ServiceName && s.status == desiredStatus.ToString()))
+            {
+                Thread.Sleep(100);
+            }
+        }
+
         private static string[] Fields(string line)
         {
             return line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
@@ -53,5 +63,10 @@ namespace System.ServiceProcess
             var path = Environment.GetEnvironmentVariable("SERVICES_FILE");
             return string.IsNullOrEmpty(path) || !File.Exists(path) ? new string[0] : File.ReadAllLines(path);
         }
+    }
+
+    public enum ServiceControllerStatus
+    {
+        Stopped = 1
     }
 }
