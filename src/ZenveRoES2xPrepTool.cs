@@ -105,7 +105,7 @@ namespace ElasticSearch2xUpgrader
 
         internal bool IsServerUpgraded()
         {
-            var doesServerNeedUpgrade = false;
+            var isServerUpgraded = false;
 
             try
             {
@@ -124,9 +124,9 @@ namespace ElasticSearch2xUpgrader
 
                         if (infoResponse != null)
                         {
-                            // Returns true from version 2.0 onward, despite the variable name:
-                            // "1.7.3" parses below 2.0 and gives false, while "2.1.0" gives true.
-                            doesServerNeedUpgrade = Version.Parse(infoResponse.version.number) >= new Version(2, 0); //Regardless of patch, all 2.0 name changes apply
+                            // True from version 2.0 onward: "1.7.3" parses below 2.0 and gives
+                            // false, while "2.1.0" gives true.
+                            isServerUpgraded = Version.Parse(infoResponse.version.number) >= new Version(2, 0); //Regardless of patch, all 2.0 name changes apply
                         }
                     }
                 }
@@ -136,7 +136,7 @@ namespace ElasticSearch2xUpgrader
                 throw;
             }
 
-            return doesServerNeedUpgrade;
+            return isServerUpgraded;
         }
 
         internal bool IsIndexUpgraded()
@@ -166,10 +166,10 @@ namespace ElasticSearch2xUpgrader
         internal bool DoesIndexExist()
         {
             var client = ZenveRoElasticSearchConnection.CreateConnection();
-            var doesIndexExists = client.IndexExists(ZenveRoElasticSearchConnection.IndexName);
-            if (doesIndexExists.IsValid)
+            var indexExistsResponse = client.IndexExists(ZenveRoElasticSearchConnection.IndexName);
+            if (indexExistsResponse.IsValid)
             {
-                return doesIndexExists.Exists;
+                return indexExistsResponse.Exists;
             }
             else
             {
