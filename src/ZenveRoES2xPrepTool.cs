@@ -221,7 +221,7 @@ namespace ElasticSearch2xUpgrader
                 // A scan search returns no hits in its first response, only a scroll id; the size
                 // applies per shard, and the documents arrive through the scroll calls that
                 // follow.
-                var batchResponse = client.Search<dynamic>(c => c.Index("zenvero").Type(type)
+                var batchResponse = client.Search<dynamic>(c => c.Index(ZenveRoElasticSearchConnection.IndexName).Type(type)
                                                                   .From(0)
                                                                   .Size(1000)  //Expecting to use 1000 here just to limit the amount being created/retrieved; if more expands we'll address it then)
                                                                   .MatchAll()
@@ -280,7 +280,7 @@ namespace ElasticSearch2xUpgrader
 
                 // The old mapping must be gone before the class mapping with the new field names
                 // can be applied to this type.
-                var mapDeleteResponse = client.DeleteMapping<dynamic>(c => c.Index("zenvero").Type(type));
+                var mapDeleteResponse = client.DeleteMapping<dynamic>(c => c.Index(ZenveRoElasticSearchConnection.IndexName).Type(type));
                 if (!mapDeleteResponse.IsValid)
                 {
                     throw new Exception(string.Format("Failed to delete the '{0}' mapping from ElasticSearch.", type));
